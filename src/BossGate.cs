@@ -227,14 +227,14 @@ namespace SymeNix
             // Sends only to the joining peer and skips the server's own session id; a failed send
             // is logged, not thrown.
             if (ZNet.instance == null || !ZNet.instance.IsServer() || uid == ZDOMan.GetSessionID()) return;
-            try { ZRoutedRpc.instance.InvokeRoutedRPC(uid, "GALRERA_Gate", new object[] { Payload() }); }
+            try { ZRoutedRpc.instance.InvokeRoutedRPC(uid, "VGR_Gate", new object[] { Payload() }); }
             catch (Exception e) { RealmsPlugin.Log.LogWarning("GALRERA gate sync: " + e.Message); }
         }
 
         static void Broadcast()
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZRoutedRpc.instance == null) return;
-            try { ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "GALRERA_Gate", new object[] { Payload() }); }
+            try { ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VGR_Gate", new object[] { Payload() }); }
             catch { }
         }
 

@@ -392,3 +392,10 @@ public static class Entrances
         show("sent to the server: " + line);
     }
 }
+
+// Entrances wait for the world's locations; OnLocations starts them once those exist.
+[HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.GenerateLocations))]
+internal static class P_EntrancesOnLocations
+{
+    private static void Postfix() => Entrances.OnLocations();
+}

@@ -252,7 +252,7 @@ namespace SymeNix
             if (prof == null || ZNet.instance == null) return null;
             // Each realm's map data is looked up in the profile under the world UID XORed with a
             // hash of the realm Id.
-            long uid = ZNet.instance.GetWorldUID() ^ MapContext.Hash(r.Id);
+            long uid = ZNet.instance.GetWorldUID() ^ (long)MapContext.Hash(r.Id);
             var data = Traverse.Create(AccessTools.Method(typeof(PlayerProfile), "GetWorldData").Invoke(prof, new object[] { uid })).Field("m_mapData").GetValue<byte[]>();
             if (data == null || data.Length == 0) return null;
             var pkg = new ZPackage(data);

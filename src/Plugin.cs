@@ -110,7 +110,7 @@ public static class Commands
 
     public static Vector3 RealmPoint(RealmDef r, float lx, float lz)
     {
-        float wx = r.Cx + lx, wz = r.Cz + lz;
+        float wx = (float)(r.Cx + lx), wz = (float)(r.Cz + lz);
         float h = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(wx, wz) : 30f;
         return new Vector3(wx, Mathf.Max(h, 30f) + 2f, wz);
     }
@@ -170,6 +170,8 @@ internal static class P_GameStart
             ZRoutedRpc.instance.m_onNewPeer += RealmTable.OnNewPeer;
             ZRoutedRpc.instance.Register<string>("VGR_Gate", BossGate.OnGate);
             ZRoutedRpc.instance.m_onNewPeer += BossGate.OnNewPeer;
+            ZRoutedRpc.instance.Register<string>("VGR_Admin", Entrances.OnAdmin);
+            ZRoutedRpc.instance.Register<string>("VGR_AdminReply", Entrances.OnAdminReply);
         } catch (System.Exception e) { RealmsPlugin.Log.LogWarning("VGR rpc register: " + e.Message); }
     }
 }

@@ -300,8 +300,17 @@ namespace SymeNix
                     Seeded = json.Contains("\"seeded\": true");
                     Apply(FromJson(json), "file", !Seeded);
                 }
-                else RealmsPlugin.Log.LogInfo("VGR realm table: no " + FileName + " yet for world '" + w.m_name
-                    + "' (written on first save); hash " + LastHash);
+                else
+                {
+                    // A new world: its table is seeded from the settings and written now, and its
+                    // entrances are placed once its locations exist (Entrances.OnLocations).
+                    Seeded = true;
+                    Apply(CoreRealms.NewTable(CoreRealms.TestRealms.Value), "seeded", false);
+                    Write(w);
+                    Entrances.PendingSeed = CoreRealms.AutoEntrances.Value;
+                    RealmsPlugin.Log.LogInfo("VGR realm table: no " + FileName + " yet for world '" + w.m_name
+                        + "': seeded " + Realms.All.Count + " realms; hash " + LastHash);
+                }
                 // Each linked realm's terrain grid file is resolved against the save folder.
                 // Realms that already hold terrain are skipped, and a missing file only logs an
                 // error.

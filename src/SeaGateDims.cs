@@ -19,8 +19,8 @@ namespace SymeNix
     /// </summary>
     public static class SeaGateDims
     {
-        public const string PrefabName = "GALRERA_SeaGate";
-        public const string BuiltPrefix = "GALRERA_SeaGate_";
+        public const string PrefabName = "VGR_SeaGate";
+        public const string BuiltPrefix = "VGR_SeaGate_";
         public static readonly int PrefabHash = PrefabName.GetStableHashCode();
         public static readonly HashSet<int> GateHashes = new HashSet<int> { PrefabHash };
 
