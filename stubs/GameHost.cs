@@ -80,6 +80,7 @@ public class ZNet : MonoBehaviour
         s_world = world;
         string admins = Path.Combine(world.m_saveFolder, "adminlist.txt");
         if (File.Exists(admins)) m_adminList.AddRange(File.ReadAllLines(admins).Select(l => l.Trim()).Where(l => l != "" && !l.StartsWith("/")));
+        WorldGenerator.Initialize(world);
         ServerLoadWorld();
         if (port < 0) return;
         m_listener = new TcpListener(IPAddress.Loopback, port);
@@ -89,7 +90,6 @@ public class ZNet : MonoBehaviour
 
     void ServerLoadWorld()
     {
-        WorldGenerator.Initialize(s_world);
         string dir = s_world.GetSaveDirectory(s_world.m_fileSource);
         string db = Path.Combine(dir, "world.db");
         if (File.Exists(db)) ZoneSystem.instance.Load(new ZPackage(File.ReadAllBytes(db)));

@@ -48,6 +48,7 @@ public class Game : MonoBehaviour
     {
         var p = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), pos, Quaternion.identity).GetComponent<Player>();
         Player.m_localPlayer = p;
+        p.GetComponent<ZNetView>().GetZDO().Persistent = false;
         ZoneSystem.instance.Generate(pos, 2);
         return p;
     }

@@ -207,6 +207,7 @@ namespace UnityEngine
         static readonly List<(MonoBehaviour owner, Coroutine c)> s_co = new List<(MonoBehaviour, Coroutine)>();
         internal static void Add(MonoBehaviour m) { if (!s_live.Contains(m)) s_live.Add(m); }
         internal static void Remove(MonoBehaviour m) { s_live.Remove(m); s_co.RemoveAll(x => x.owner == (object)m); }
+        public static int RunningCoroutines => s_co.Count;
         internal static void StopAll(MonoBehaviour m) => s_co.RemoveAll(x => ReferenceEquals(x.owner, m));
         internal static void Start(MonoBehaviour owner, Coroutine c) { s_co.Add((owner, c)); Step(c); }
 
