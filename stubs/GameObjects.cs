@@ -146,7 +146,7 @@ public class Player : Humanoid
         return true;
     }
 
-    /// <summary>Moves the player after two seconds, then ends the teleport once the area there is loaded.</summary>
+    /// <summary>Moves the player after two seconds; a distant teleport ends past eight seconds once the area there is loaded.</summary>
     void UpdateTeleport(float dt)
     {
         if (!m_teleporting) return;
@@ -159,7 +159,7 @@ public class Player : Humanoid
             if (m_body) m_body.linearVelocity = Vector3.zero;
             ZoneSystem.instance.Generate(m_teleportTargetPos, 2);
         }
-        if (m_moved && m_teleportTimer > 3f && (!m_distantTeleport || ZNetScene.instance.IsAreaReady(m_teleportTargetPos)))
+        if (m_moved && (m_distantTeleport ? m_teleportTimer > 8f && ZNetScene.instance.IsAreaReady(m_teleportTargetPos) : m_teleportTimer > 3f))
             m_teleporting = false;
     }
 
