@@ -40,15 +40,13 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
         public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot) where T : Object
         {
-            var o = Clone(original, null);
-            var t = o is GameObject g ? g.transform : ((Component)(object)o).transform;
-            t.position = pos; t.rotation = rot;
-            return (T)o;
+            return (T)Clone(original, null, t => { t.position = pos; t.rotation = rot; });
         }
-        static Object Clone(Object original, Transform parent)
+        // The clone is placed before its Awake runs, as the engine does.
+        static Object Clone(Object original, Transform parent, Action<Transform> place = null)
         {
-            if (original is GameObject go) { var c = go.CloneTree(parent); c.WakeTree(); return c; }
-            if (original is Component comp) { var c = comp.gameObject.CloneTree(parent); c.WakeTree(); return c.m_components[comp.gameObject.m_components.IndexOf(comp)]; }
+            if (original is GameObject go) { var c = go.CloneTree(parent); place?.Invoke(c.transform); c.WakeTree(); return c; }
+            if (original is Component comp) { var c = comp.gameObject.CloneTree(parent); place?.Invoke(c.transform); c.WakeTree(); return c.m_components[comp.gameObject.m_components.IndexOf(comp)]; }
             if (original is Material m) return new Material(m);
             return original;
         }
