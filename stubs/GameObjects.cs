@@ -512,7 +512,7 @@ public static class GameData
     {
         var g = new GameObject(name);
         g.transform.SetParent(root.transform, false);
-        g.AddComponent<MeshFilter>(); g.AddComponent<MeshRenderer>();
+        g.AddComponent<MeshFilter>(); g.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
         g.transform.localPosition = centre;
         var mf = g.GetComponent<MeshFilter>();
         mf.sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, size) };

@@ -1,0 +1,54 @@
+using System.Threading;
+using Xunit;
+
+namespace SymeNix.Tests;
+
+public class ArrivalMapTests
+{
+    [Fact]
+    public void AfterVgrTpThePlayerIsHeldUntilTheRealmIsReadyAndItsMapAndNameFollow()
+    {
+        string folder = Harness.Folder("arrival");
+        Harness.PlainTable(folder);
+        var map = (System.Func<Minimap>)(() => Minimap.instance);
+        using (var w = Harness.World(folder))
+        {
+            w.Tick(0.5f);
+            map().AddPin(w.Player.transform.position);
+            bool hold = true;
+            RealmHold.ExternalHold = () => hold;
+            try
+            {
+                w.Run("vgr_tp testN");
+                w.Tick(25f);
+                Assert.True(w.Player.IsTeleporting());
+                Assert.True(RealmHold.Extra > 0f);
+                // The realm's map is built in the background, in real time.
+                for (int i = 0; i < 600 && MapContext.Builds == 0; i++) { Thread.Sleep(10); w.Tick(0.05f); }
+                hold = false;
+                Assert.True(Harness.Until(() => w.Settled));
+            }
+            finally { RealmHold.ExternalHold = null; }
+            Assert.Equal("testN", RealmHold.LastTo);
+            Assert.True(ZNetScene.instance.IsAreaReady(w.Player.transform.position));
+            Assert.Equal("testN", MapContext.Current?.Id);
+            Assert.Equal(0, map().PinCount());
+            map().AddPin(w.Player.transform.position);
+            map().AddPin(w.Player.transform.position);
+
+            w.Tick(0.5f);
+            Assert.StartsWith("testN - ", map().m_biomeNameSmall.text);
+            Assert.Contains(MessageHud.instance.m_shown, s => s.StartsWith("testN - "));
+            w.Save();
+        }
+        using (var w = Harness.World(folder))
+        {
+            w.Tick(0.5f);
+            Assert.Null(MapContext.Current);
+            Assert.Equal(1, map().PinCount());
+            w.Run("vgr_tp testN");
+            Assert.True(Harness.Until(() => w.Settled));
+            Assert.Equal(2, map().PinCount());
+        }
+    }
+}
