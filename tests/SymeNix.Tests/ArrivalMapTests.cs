@@ -10,11 +10,10 @@ public class ArrivalMapTests
     {
         string folder = Harness.Folder("arrival");
         Harness.PlainTable(folder);
-        var map = (System.Func<Minimap>)(() => Minimap.instance);
         using (var w = Harness.World(folder))
         {
             w.Tick(0.5f);
-            map().AddPin(w.Player.transform.position);
+            Minimap.instance.AddPin(w.Player.transform.position);
             bool hold = true;
             RealmHold.ExternalHold = () => hold;
             try
@@ -32,12 +31,12 @@ public class ArrivalMapTests
             Assert.Equal("testN", RealmHold.LastTo);
             Assert.True(ZNetScene.instance.IsAreaReady(w.Player.transform.position));
             Assert.Equal("testN", MapContext.Current?.Id);
-            Assert.Equal(0, map().PinCount());
-            map().AddPin(w.Player.transform.position);
-            map().AddPin(w.Player.transform.position);
+            Assert.Equal(0, Minimap.instance.PinCount());
+            Minimap.instance.AddPin(w.Player.transform.position);
+            Minimap.instance.AddPin(w.Player.transform.position);
 
             w.Tick(0.5f);
-            Assert.StartsWith("testN - ", map().m_biomeNameSmall.text);
+            Assert.StartsWith("testN - ", Minimap.instance.m_biomeNameSmall.text);
             Assert.Contains(MessageHud.instance.m_shown, s => s.StartsWith("testN - "));
             w.Save();
         }
@@ -45,10 +44,10 @@ public class ArrivalMapTests
         {
             w.Tick(0.5f);
             Assert.Null(MapContext.Current);
-            Assert.Equal(1, map().PinCount());
+            Assert.Equal(1, Minimap.instance.PinCount());
             w.Run("vgr_tp testN");
             Assert.True(Harness.Until(() => w.Settled));
-            Assert.Equal(2, map().PinCount());
+            Assert.Equal(2, Minimap.instance.PinCount());
         }
     }
 }

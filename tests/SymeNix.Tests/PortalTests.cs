@@ -1,5 +1,4 @@
 using System.Linq;
-using SymeNixHost;
 using UnityEngine;
 using Xunit;
 
@@ -7,21 +6,16 @@ namespace SymeNix.Tests;
 
 public class PortalTests
 {
-    static TeleportWorld Pair(HostWorld w, Vector3 far, string tag, string prefab = "portal_wood")
-    {
-        var here = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), w.Player.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<TeleportWorld>();
-        here.SetText(tag);
-        ZDOMan.instance.CreateNewZDO(far, "portal_wood".GetStableHashCode()).Set(ZDOVars.s_tag, tag);
-        Game.instance.ConnectPortals();
-        return here;
-    }
-
     [Fact]
     public void PortalIntoAGatedRealmNeedsTheBossKeyAndWithRulesOnTheFoundKey()
     {
         using var w = Harness.World(Harness.Folder("gate"));
         var alf = Realms.Find("Alfheim");
-        var tw = Pair(w, new Vector3((float)alf.Cx, 40f, (float)alf.Cz), "a");
+        // A portal here and one in Alfheim, tagged alike and paired as the game pairs them.
+        var tw = Object.Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), w.Player.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<TeleportWorld>();
+        tw.SetText("a");
+        ZDOMan.instance.CreateNewZDO(new Vector3((float)alf.Cx, 40f, (float)alf.Cz), "portal_wood".GetStableHashCode()).Set(ZDOVars.s_tag, "a");
+        Game.instance.ConnectPortals();
         Assert.Contains(tw, PortalRegistry.Live());
 
         tw.Teleport(w.Player);

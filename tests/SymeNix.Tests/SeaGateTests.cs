@@ -39,7 +39,7 @@ public class SeaGateTests
         var at = ZDOMan.instance.GetZDO(id).GetPosition();
         Assert.True(Utils.DistanceXZ(at, b.GetPosition()) < 320f);
         Assert.Same(hel, Realms.At(w.Player.transform.position.x, w.Player.transform.position.z));
-        Assert.True(Utils.DistanceXZ(at, w.Player.transform.position) < 15f, Harness.Log.Last(l => l.Contains("VGR sea gate transfer")));
+        Assert.True(Utils.DistanceXZ(at, w.Player.transform.position) < 15f);
     }
 
     [Fact]
