@@ -22,8 +22,8 @@ public class ArrivalMapTests
                 w.Tick(25f);
                 Assert.True(w.Player.IsTeleporting());
                 Assert.True(RealmHold.Extra > 0f);
-                // The realm's map is built in the background, in real time.
-                for (int i = 0; i < 600 && MapContext.Builds == 0; i++) { Thread.Sleep(10); w.Tick(0.05f); }
+                // The realm's map is built in the background, in real time; the hold keeps counting game time.
+                for (int i = 0; i < 800 && !MapContext.Ready(w.Player); i++) { Thread.Sleep(20); w.Tick(0.05f); }
                 hold = false;
                 Assert.True(Harness.Until(() => w.Settled));
             }
