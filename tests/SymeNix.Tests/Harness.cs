@@ -19,6 +19,12 @@ static class Harness
         ManualLogSource.Quiet = true;
         ManualLogSource.Logged += (level, source, text) => { lock (Log) Log.Add(level + " " + text); };
         global::Console.Output = null;
+        // Art and lore beside the plug-in, as a user installs them before the game starts.
+        string dir = Path.GetDirectoryName(typeof(RealmsPlugin).Assembly.Location);
+        Directory.CreateDirectory(Path.Combine(dir, "loading"));
+        File.WriteAllBytes(Path.Combine(dir, "loading", "realm_loading_testn.png"), Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAMAAAABCAIAAACUgoPjAAAAD0lEQVR4nGM4IQcEJ4AQAA9GAw1gqsBUAAAAAElFTkSuQmCC"));
+        File.WriteAllText(Path.Combine(dir, "loading_lore.csv"), "realm_id|kind|text\ntestn|lore|Roots | and rain\n");
         HostWorld.LoadPlugin(Folder("config"));
     }
 
