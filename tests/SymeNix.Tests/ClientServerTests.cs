@@ -51,8 +51,13 @@ public class ClientServerTests
             Assert.Contains(said, s => s.StartsWith("vgr_create: 1 realm(s) added"));
             Assert.True(Wait(() => Realms.Find("Helheim") != null));
 
+            // The server's player, once in a far realm, is counted in its far sectors.
+            proc.StandardInput.WriteLine("vgr_tp testN");
+            proc.StandardInput.WriteLine("vgr_info");
+            string line;
+            while ((line = proc.StandardOutput.ReadLine()) != null && !line.Contains("(far)")) { }
             Diag.Ask("report");
-            Assert.True(Wait(() => { lock (Diag.Replies) return Diag.Replies.Any(r => r.StartsWith("report: sector array 2,621,440")); }));
+            Assert.True(Wait(() => { lock (Diag.Replies) return Diag.Replies.Any(r => r.StartsWith("report: sector array 2,621,440") && r.Contains("far sectors used 1 holding 1 ZDOs")); }));
         }
         finally
         {
