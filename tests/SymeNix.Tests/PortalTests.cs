@@ -10,6 +10,7 @@ public class PortalTests
     public void PortalIntoAGatedRealmNeedsTheBossKeyAndWithRulesOnTheFoundKey()
     {
         using var w = Harness.World(Harness.Folder("gate"));
+        w.Tick(3f); // the refusal message is held back for three seconds after the last one
         var alf = Realms.Find("Alfheim");
         // A portal here and one in Alfheim, tagged alike and paired as the game pairs them.
         var tw = Object.Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), w.Player.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<TeleportWorld>();
