@@ -33,17 +33,18 @@ public class WorldLinkTests
             WorldLink.SavePackageFile(export, pkgFile);
         }
 
+        var linked = WorldLink.LoadPackageFile(pkgFile);
         string folder = Harness.Folder("target");
         Harness.PlainTable(folder);
         using (var w = Harness.World(folder))
         {
             ZDOMan.instance.CreateNewZDO(Vector3.zero, portal).Set("tag", "Home");
             var realm = Realms.Find("shard45");
-            var result = WorldLink.Apply(WorldLink.LoadPackageFile(pkgFile), realm, Path.GetDirectoryName(RealmTable.LastPath));
+            var result = WorldLink.Apply(linked, realm, Path.GetDirectoryName(RealmTable.LastPath));
             Assert.Equal((2, 1, 1), (result.Created, result.Connections, result.TagsPrefixed));
             Assert.True(result.Zones > 0);
             Assert.Equal(new[] { "defeated_eikthyr" }, realm.Keys);
-            Assert.Equal(1, WorldLink.CheckChests(WorldLink.LoadPackageFile(pkgFile), realm, out int matched, out _));
+            Assert.Equal(1, WorldLink.CheckChests(linked, realm, out int matched, out _));
             Assert.Equal(1, matched);
             // The centre snaps to (128, 64): the chest stands 12 m east and 6 m north of the realm centre.
             var moved = WorldLink.AllZdos().Values.Single(z => z.GetString("tag") == "source Home");
@@ -56,7 +57,7 @@ public class WorldLinkTests
         using (var w = Harness.World(folder))
         {
             Assert.Equal(ground, ZoneSystem.instance.GetGroundHeight(new Vector3(45056f + 12f, 0f, 6f)), 0.01f);
-            Assert.Equal(1, WorldLink.CheckChests(WorldLink.LoadPackageFile(pkgFile), Realms.Find("shard45"), out int matched, out _));
+            Assert.Equal(1, WorldLink.CheckChests(linked, Realms.Find("shard45"), out int matched, out _));
             Assert.Equal(1, matched);
         }
     }
