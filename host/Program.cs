@@ -6,6 +6,7 @@
 //   SymeNixHost <world> <save folder> [server <port> | client <port> [player name]]
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using UnityEngine;
@@ -27,18 +28,25 @@ public static class Program
         var lines = new BlockingCollection<string>();
         new Thread(() => { string l; while ((l = System.Console.In.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
         // A line is taken once the game has settled (or after two minutes of game time); after the
-        // last line the same holds before the save.
+        // last line the same holds before the save. Frames run in real time, as in the game: each
+        // lasts at least 20 ms and advances the clock by the time it really took.
         int idle = 0;
         float since = 0f;
+        var clock = Stopwatch.StartNew();
+        double last = 0.0;
         while (true)
         {
-            if ((world.Settled || since > 120f) && lines.TryTake(out var line, 20))
+            if ((world.Settled || since > 120f) && lines.TryTake(out var line))
             {
                 if (line.Trim() != "") global::Console.instance.TryRunCommand(line.Trim());
                 since = 0f; idle = 0;
             }
-            UnityHost.Tick(0.05f);
-            since += 0.05f;
+            double rest = last + 0.02 - clock.Elapsed.TotalSeconds;
+            if (rest > 0.0) Thread.Sleep(TimeSpan.FromSeconds(rest));
+            double now = clock.Elapsed.TotalSeconds;
+            UnityHost.Tick((float)(now - last));
+            since += (float)(now - last);
+            last = now;
             if (!lines.IsCompleted || lines.Count > 0) continue;
             idle = world.Settled ? idle + 1 : 0;
             if (idle > 100 || since > 600f) break;
