@@ -565,11 +565,70 @@ public static class TerrainOp
     }
 }
 
-/// <summary>The terrain changes of one heightmap: levelled points by position.</summary>
+/// <summary>The terrain changes of one zone: a height offset for each vertex of its 65 by 65 grid, a metre
+/// apart, kept in its ZDO.</summary>
 public class TerrainComp : MonoBehaviour
 {
+    internal const string PrefabName = "_TerrainCompiler";
+    static readonly int s_dataHash = "TCData".GetStableHashCode();
+    static readonly List<TerrainComp> s_all = new();
     bool m_initialized;
-    public readonly List<(Vector3 pos, TerrainOp.Settings op)> m_operations = new();
-    void Awake() { m_initialized = GetComponent<ZNetView>() != null; }
-    void DoOperation(Vector3 pos, Vector3 dir, TerrainOp.Settings modifier) => m_operations.Add((pos, modifier));
+    ZNetView m_nview;
+    float[] m_delta;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_initialized = m_nview && m_nview.IsValid();
+        if (!m_initialized) return;
+        m_delta = new float[65 * 65];
+        var data = m_nview.GetZDO().GetByteArray(s_dataHash);
+        if (data != null) Buffer.BlockCopy(data, 0, m_delta, 0, data.Length);
+        s_all.Add(this);
+    }
+    void OnDestroy() => s_all.Remove(this);
+    internal static TerrainComp At(Vector3 zonePos) => s_all.FirstOrDefault(c => c && c.transform.position == zonePos);
+
+    // The vertices within the radius of a point (a square or a circle), with their distance.
+    IEnumerable<(int i, Vector3 v, float d)> Vertices(Vector3 pos, float radius, bool square)
+    {
+        var c = transform.position;
+        for (int y = 0; y <= 64; y++)
+            for (int x = 0; x <= 64; x++)
+            {
+                var v = new Vector3(c.x - 32f + x, 0f, c.z - 32f + y);
+                float dx = Mathf.Abs(v.x - pos.x), dz = Mathf.Abs(v.z - pos.z);
+                float d = square ? Mathf.Max(dx, dz) : Mathf.Sqrt(dx * dx + dz * dz);
+                if (d <= radius) yield return (y * 65 + x, v, d);
+            }
+    }
+    static float Base(Vector3 v) => WorldGenerator.instance.GetHeight(v.x, v.z);
+
+    /// <summary>Levels the ground within the radius to the point's height, and smooths it toward its mean,
+    /// more so nearer the point.</summary>
+    void DoOperation(Vector3 pos, Vector3 dir, TerrainOp.Settings modifier)
+    {
+        if (modifier.m_level)
+            foreach (var (i, v, _) in Vertices(pos, modifier.m_levelRadius, modifier.m_square)) m_delta[i] = pos.y + modifier.m_levelOffset - Base(v);
+        var smooth = modifier.m_smooth ? Vertices(pos, modifier.m_smoothRadius, modifier.m_square).ToList() : new();
+        if (smooth.Count > 0)
+        {
+            float mean = smooth.Average(t => Base(t.v) + m_delta[t.i]);
+            foreach (var (i, v, d) in smooth)
+                m_delta[i] += (mean - Base(v) - m_delta[i]) * Mathf.Pow(1f - d / modifier.m_smoothRadius, modifier.m_smoothPower);
+        }
+        var data = new byte[m_delta.Length * 4];
+        Buffer.BlockCopy(m_delta, 0, data, 0, data.Length);
+        m_nview.GetZDO().Set(s_dataHash, data);
+    }
+
+    /// <summary>The offset at a point of the zone, between its four vertices.</summary>
+    internal float Delta(Vector3 p)
+    {
+        var c = transform.position;
+        float fx = Mathf.Clamp(p.x - c.x + 32f, 0f, 64f), fz = Mathf.Clamp(p.z - c.z + 32f, 0f, 64f);
+        int x = Mathf.Min((int)fx, 63), z = Mathf.Min((int)fz, 63);
+        float D(int a, int b) => m_delta[b * 65 + a];
+        return Mathf.Lerp(Mathf.Lerp(D(x, z), D(x + 1, z), fx - x), Mathf.Lerp(D(x, z + 1), D(x + 1, z + 1), fx - x), fz - z);
+    }
 }

@@ -490,11 +490,12 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out var g) ? g : null;
 }
 
-/// <summary>The game's content, reduced to plain prefabs: portals, a ship, the player, items, a tree and a rock.</summary>
+/// <summary>The game's content, reduced to plain prefabs: portals, a ship, the player, items, trees, a rock and the
+/// terrain compiler.</summary>
 public static class GameData
 {
     static GameObject s_holder;
-    static List<GameObject> s_items;
+    static List<GameObject> s_items, s_shoots;
     static GameObject Holder()
     {
         if (s_holder) return s_holder;
@@ -574,6 +575,19 @@ public static class GameData
         list.Add(tree);
         list.Add(Make("Rock_3", typeof(ZNetView), typeof(Destructible), typeof(StaticPhysics)));
         list.Add(Make("Chest", typeof(ZNetView), typeof(Container), typeof(Piece), typeof(WearNTear)));
+        list.Add(Make(TerrainComp.PrefabName, typeof(ZNetView), typeof(TerrainComp)));
+        list.AddRange(Shoots());
         return list;
     }
+
+    /// <summary>The Yggdrasil shoots, plain trees.</summary>
+    static List<GameObject> Shoots() => s_shoots ??= new[] { "YggaShoot1", "YggaShoot2", "YggaShoot3", "YggaShoot_small1" }
+        .Select(n => Make(n, typeof(ZNetView), typeof(TreeBase), typeof(StaticPhysics))).ToList();
+
+    /// <summary>What the generator grows: the shoots in the Mistlands.</summary>
+    public static List<ZoneSystem.ZoneVegetation> Vegetation() => Shoots().Select(g => new ZoneSystem.ZoneVegetation
+    {
+        m_name = g.name, m_prefab = g, m_biome = Heightmap.Biome.Mistlands,
+        m_scaleMin = 0.8f, m_scaleMax = 1.4f, m_groundOffset = -0.5f, m_min = 1f, m_max = g.name.Contains("small") ? 4f : 2f,
+    }).ToList();
 }

@@ -17,6 +17,11 @@ public class EntranceTests
         Assert.Contains(said, s => s.Contains("entrances placed for"));
         Assert.NotNull(Entrances.Find(Entrances.ValheimPortal, "Niflheim"));
         Assert.NotNull(Entrances.Find(Entrances.RealmPortal, "Niflheim"));
+        // Yggdrasil shoots stand around each realm's coast, until they are cleared.
+        var nif = Realms.Find("Niflheim");
+        Assert.True(RealmRoots.PlaceShoots(nif, out _) > 0);
+        Assert.True(RealmRoots.ClearRing(nif) > 0);
+        Assert.Equal(0, RealmRoots.ClearRing(nif));
     }
 
     [Fact]

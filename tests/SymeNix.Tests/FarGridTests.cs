@@ -8,11 +8,13 @@ namespace SymeNix.Tests;
 public class FarGridTests
 {
     [Fact]
-    public void RealmZdoIsSavedInAFarChunkAndBackAfterLoad()
+    public void RealmZdoIsSavedInAFarChunkAndBackAfterLoadAndPortalsApartFromTheChunks()
     {
         string folder = Harness.Folder("far");
         Harness.PlainTable(folder);
         ZDOID id;
+        int portal = "portal_wood".GetStableHashCode();
+        var portals = new[] { new Vector3(0f, 40f, 22528f), new Vector3(5f, 40f, 5f) };
         using (var w = Harness.World(folder))
         {
             w.Run("vgr_tp shard45");
@@ -23,6 +25,7 @@ public class FarGridTests
             var z = ZDOMan.instance.CreateNewZDO(w.Player.transform.position + Vector3.right * 10f, "Beech1".GetStableHashCode());
             z.Set("vgr_t", 7);
             id = z.m_uid;
+            foreach (var p in portals) ZDOMan.instance.CreateNewZDO(p, portal);
             w.Save();
         }
         string dir = Path.Combine(folder, "w");
@@ -33,6 +36,7 @@ public class FarGridTests
             Assert.NotNull(back);
             Assert.Equal(7, back.GetInt("vgr_t"));
             Assert.Contains("(1 tagged vgr_t)", Diag.Stats());
+            foreach (var p in portals) Assert.Contains(ZDOMan.instance.AllZDOs(), o => o.GetPrefab() == portal && o.GetPosition() == p);
         }
     }
 

@@ -12,19 +12,18 @@ public class SeaGateTests
         using var w = Harness.World(Harness.Folder("seagate"));
         ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
         var hel = Realms.Find("Helheim");
-        // The seeded realm gate of Helheim, and a player-built one over deep sea in the main world named the same.
+        // The seeded gates of Helheim: one at sea in the main world, its partner in the realm.
         int seeds = Entrances.Seeds;
         w.Run("vgr_seed");
         Assert.True(Harness.Until(() => Entrances.Seeds > seeds));
+        var a = Entrances.Find(Entrances.ValheimGate, "Helheim");
         var b = Entrances.Find(Entrances.RealmGate, "Helheim");
+        Assert.Null(Realms.At(a.GetPosition().x, a.GetPosition().z));
         Assert.Same(hel, Realms.At(b.GetPosition().x, b.GetPosition().z));
-        var pos = new Vector3(9000f, SeaGateDims.BaseY, 0f); var rot = Quaternion.Euler(0f, 90f, 0f);
-        w.Player.transform.position = pos + Vector3.up * 6f;
-        var gate = Object.Instantiate(ZNetScene.instance.GetPrefab("VGR_SeaGate_Helheim"), pos, rot).GetComponent<SeaGate>();
-        gate.SetText("Helheim");
-        var a = gate.NView.GetZDO();
-        Assert.Contains(a, GateIndex.Live());
         Assert.Same(b, SeaGate.FindPartner(a));
+        var pos = a.GetPosition(); var rot = a.GetRotation();
+        w.Player.transform.position = pos + Vector3.up * 6f;
+        Assert.True(Harness.Until(() => ZNetScene.instance.FindInstance(a), 1f));
 
         var fwd = rot * Vector3.forward;
         var start = pos - fwd * 20f + Vector3.up * 4.5f;
@@ -43,14 +42,23 @@ public class SeaGateTests
     }
 
     [Fact]
-    public void GatesCreatedAndLoadedAreIndexedOnce()
+    public void AGateBuiltAtSeaStandsOnRaisedSeabedAndIsIndexedOnceAfterLoad()
     {
         string folder = Harness.Folder("gateindex");
         ZDOID id;
         using (var w = Harness.World(folder))
         {
             GateIndex.Live();
-            var z = ZDOMan.instance.CreateNewZDO(new Vector3(9000f, SeaGateDims.BaseY, 0f), SeaGateDims.PrefabHash);
+            // A gate built over open sea: its legs stand on the seabed, raised to just above the gate's base.
+            Assert.True(SeaGate.FindSpot(Vector3.zero, 0f, 3000f, out var pos, out var rot, out _));
+            w.Player.transform.position = pos + Vector3.up * 6f;
+            ZDO z = null; int ops = 0;
+            EntranceRunner.Instance.StartCoroutine(SeaGate.Build(pos, rot, "g", (built, n) => { z = built; ops = n; }));
+            Assert.True(Harness.Until(() => z != null, 60f));
+            Assert.True(ops > 0);
+            var leg = pos + rot * Vector3.right * SeaGateDims.LegOffset;
+            Assert.True(WorldGenerator.instance.GetHeight(leg.x, leg.z) < pos.y);
+            Assert.Equal(pos.y + 0.3f, ZoneSystem.instance.GetGroundHeight(leg), 0.01f);
             id = z.m_uid;
             Assert.Contains(z, GateIndex.Live());
             w.Save();
