@@ -250,6 +250,21 @@ public static class Entrances
         return z;
     }
 
+    /// <summary>
+    /// On the server, once an entrance's area has loaded (its terrain exists only then): a portal gets
+    /// its pad, a Sea Gate the mounds under its legs. The level count goes under PadHash, so 0 (terrain
+    /// not ready) is tried again the next time the area loads.
+    /// </summary>
+    public static void Pad(ZNetView v)
+    {
+        if (!v || !v.IsValid() || ZNet.instance == null || !ZNet.instance.IsServer() || !EntranceRunner.Instance) return;
+        var z = v.GetZDO();
+        if (z.GetInt(KindHash, 0) == 0 || z.GetInt(PadHash, -1) != 0) return;
+        Action<int> done = n => { if (z.IsValid()) z.Set(PadHash, n); };
+        EntranceRunner.Instance.StartCoroutine(z.GetPrefab() == SeaGateDims.PrefabHash
+            ? SeaGate.Mounds(z.GetPosition(), z.GetRotation(), done) : PortalPads.Prepare(z.GetPosition(), done));
+    }
+
     /// <summary>Land site near c: above water with a level neighbourhood, else c itself at ground or water level.</summary>
     public static Vector3 LandNear(Vector3 c, float minR, float maxR, float step = 16f)
     {

@@ -5,7 +5,7 @@
  * hidden holder. Every Awake postfix of ZNetScene and ObjectDB then calls Apply, which turns the
  * parsed cost lists into Piece.Requirement arrays and inserts the portals and the gates from
  * P_SeaGatePrefabAccess.Built into the hammer's piece table. A TeleportWorld.Awake postfix tags
- * each new realm portal with its realm.
+ * each new realm portal with its realm, and starts an entrance portal's pad (Entrances.Pad).
  */
 using System;
 using System.Collections.Generic;
@@ -424,6 +424,7 @@ namespace SymeNix
         {
             // A failure only logs the exception message, so the portal's Awake is unaffected.
             try { RealmRecipes.AutoName(__instance); } catch (Exception e) { RealmsPlugin.Log.LogWarning("VGR portal name: " + e.Message); }
+            Entrances.Pad(__instance.GetComponent<ZNetView>());
         }
     }
 }

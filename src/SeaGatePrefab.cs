@@ -325,6 +325,7 @@ namespace SymeNix
             // An owned gate ZDO is marked distant so it loads from afar.
             if (NView && NView.IsValid() && NView.IsOwner() && !NView.GetZDO().Distant)
                 NView.GetZDO().Distant = true;
+            Entrances.Pad(NView);
         }
 
         private void OnDestroy() => All.Remove(this);

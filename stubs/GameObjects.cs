@@ -348,7 +348,7 @@ public class ZNetScene : MonoBehaviour
             }
         foreach (var z in ZDOMan.instance.AllZDOs().ToList())
         {
-            if (m_instances.ContainsKey(z) || Utils.DistanceXZ(z.GetPosition(), centre) > m_activeArea) continue;
+            if (!z.IsValid() || m_instances.ContainsKey(z) || Utils.DistanceXZ(z.GetPosition(), centre) > m_activeArea) continue;
             var prefab = GetPrefab(z.GetPrefab());
             if (!prefab) continue;
             ZNetView.s_initZDO = z;

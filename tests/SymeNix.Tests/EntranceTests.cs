@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace SymeNix.Tests;
@@ -9,19 +10,36 @@ public class EntranceTests
     [Fact]
     public void VgrSeedRunsItsCoroutineToTheEndAndReportsWhatItPlaced()
     {
-        using var w = Harness.World(Harness.Folder("seed"));
-        int before = Entrances.Seeds;
-        w.Run("vgr_seed");
-        Assert.True(Harness.Until(() => Entrances.Seeds > before));
-        var said = global::Console.instance.m_chatBuffer;
-        Assert.Contains(said, s => s.Contains("entrances placed for"));
-        Assert.NotNull(Entrances.Find(Entrances.ValheimPortal, "Niflheim"));
-        Assert.NotNull(Entrances.Find(Entrances.RealmPortal, "Niflheim"));
-        // Yggdrasil shoots stand around each realm's coast, until they are cleared.
-        var nif = Realms.Find("Niflheim");
-        Assert.True(RealmRoots.PlaceShoots(nif, out _) > 0);
-        Assert.True(RealmRoots.ClearRing(nif) > 0);
-        Assert.Equal(0, RealmRoots.ClearRing(nif));
+        string folder = Harness.Folder("seed");
+        using (var w = Harness.World(folder))
+        {
+            int before = Entrances.Seeds;
+            w.Run("vgr_seed");
+            Assert.True(Harness.Until(() => Entrances.Seeds > before));
+            var said = global::Console.instance.m_chatBuffer;
+            Assert.Contains(said, s => s.Contains("entrances placed for"));
+            // Each entrance portal gets a level pad once its area has loaded: the one by the temple
+            // at once, the realm's when the player comes.
+            var home = Entrances.Find(Entrances.ValheimPortal, "Niflheim");
+            Assert.True(Harness.Until(() => home.GetInt(Entrances.PadHash) != 0, 60f));
+            Assert.Equal(home.GetPosition().y, ZoneSystem.instance.GetGroundHeight(home.GetPosition() + new Vector3(3f, 0f, 2f)), 0.01f);
+            var away = Entrances.Find(Entrances.RealmPortal, "Niflheim");
+            Assert.Equal(0, away.GetInt(Entrances.PadHash));
+            w.Run("vgr_tp Niflheim");
+            Assert.True(Harness.Until(() => away.GetInt(Entrances.PadHash) != 0, 120f));
+            // Yggdrasil shoots stand around each realm's coast, until they are cleared.
+            var nif = Realms.Find("Niflheim");
+            Assert.True(RealmRoots.PlaceShoots(nif, out _) > 0);
+            Assert.True(RealmRoots.ClearRing(nif) > 0);
+            Assert.Equal(0, RealmRoots.ClearRing(nif));
+            w.Save();
+        }
+        // A second start levels no pad again.
+        using (var w = Harness.World(folder))
+        {
+            w.Tick(1f);
+            Assert.True(w.Settled);
+        }
     }
 
     [Fact]
