@@ -157,12 +157,15 @@ public static class Commands
     }
 }
 
-// RPC registration once the world RPC exists (Game.Start), not at plugin load.
+// RPC registration once the world RPC exists (Game.Start), not at plugin load. The realm
+// portal pieces join the game's portal prefabs here, so they are paired and saved as portals.
 [HarmonyPatch(typeof(Game), "Start")]
 internal static class P_GameStart
 {
     private static void Postfix()
     {
+        foreach (string realm in RealmRecipes.CoreRealms.Concat(new[] { RealmRecipes.NewWorldId }))
+            Game.instance.PortalPrefabHash.Add(Entrances.PortalHash(realm));
         try {
             ZRoutedRpc.instance.Register<string>("VGR_Diag", Diag.OnDiag);
             ZRoutedRpc.instance.Register<string>("VGR_DiagReply", Diag.OnReply);

@@ -8,24 +8,32 @@ namespace SymeNix.Tests;
 public class EntranceTests
 {
     [Fact]
-    public void VgrSeedRunsItsCoroutineToTheEndAndReportsWhatItPlaced()
+    public void VgrCreatePlacesAPairedPaddedEntranceThatTheBossKeyOpensAndItIsKept()
     {
         string folder = Harness.Folder("seed");
         using (var w = Harness.World(folder))
         {
             int before = Entrances.Seeds;
-            w.Run("vgr_seed");
+            w.Run("vgr_create Niflheim");
             Assert.True(Harness.Until(() => Entrances.Seeds > before));
             var said = global::Console.instance.m_chatBuffer;
             Assert.Contains(said, s => s.Contains("entrances placed for"));
-            // Each entrance portal gets a level pad once its area has loaded: the one by the temple
-            // at once, the realm's when the player comes.
+            // The pair is joined as the game joins its portals, and each gets a level pad once its
+            // area has loaded: the one by the temple at once, the realm's when the player comes.
             var home = Entrances.Find(Entrances.ValheimPortal, "Niflheim");
+            var away = Entrances.Find(Entrances.RealmPortal, "Niflheim");
+            Assert.True(Harness.Until(() => home.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == away.m_uid, 5f));
             Assert.True(Harness.Until(() => home.GetInt(Entrances.PadHash) != 0, 60f));
             Assert.Equal(home.GetPosition().y, ZoneSystem.instance.GetGroundHeight(home.GetPosition() + new Vector3(3f, 0f, 2f)), 0.01f);
-            var away = Entrances.Find(Entrances.RealmPortal, "Niflheim");
             Assert.Equal(0, away.GetInt(Entrances.PadHash));
-            w.Run("vgr_tp Niflheim");
+            var tw = ZNetScene.instance.FindInstance(home).GetComponent<TeleportWorld>();
+            w.Tick(3f); // the refusal message is held back for three seconds after the last one
+            tw.Teleport(w.Player);
+            Assert.False(w.Player.IsTeleporting());
+            Assert.Contains("Defeat Moder to open", w.Player.m_messages);
+            ZoneSystem.instance.SetGlobalKey("defeated_dragon");
+            tw.Teleport(w.Player);
+            Assert.True(Harness.Until(() => !w.Player.IsTeleporting() && Realms.At(w.Player.transform.position.x, w.Player.transform.position.z)?.Id == "Niflheim", 120f));
             Assert.True(Harness.Until(() => away.GetInt(Entrances.PadHash) != 0, 120f));
             // Yggdrasil shoots stand around each realm's coast, until they are cleared.
             var nif = Realms.Find("Niflheim");
@@ -34,11 +42,13 @@ public class EntranceTests
             Assert.Equal(0, RealmRoots.ClearRing(nif));
             w.Save();
         }
-        // A second start levels no pad again.
+        // A second start keeps the pair and levels no pad again.
         using (var w = Harness.World(folder))
         {
             w.Tick(1f);
             Assert.True(w.Settled);
+            Assert.Equal(Entrances.Find(Entrances.RealmPortal, "Niflheim").m_uid,
+                Entrances.Find(Entrances.ValheimPortal, "Niflheim").GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
         }
     }
 
