@@ -374,7 +374,9 @@ namespace SymeNix
             _t = 0f;
             _active = true;
             _a.texture = Tex(_slides[0]);
-            _a.color = Color.white;
+            // A slide without art stays transparent over the black backdrop: a raw image with no
+            // texture would draw solid white.
+            _a.color = _a.texture ? Color.white : new Color(1, 1, 1, 0);
             _b.color = new Color(1, 1, 1, 0);
             // Valheim is the return to the base game, named as the game names itself.
             string label = string.IsNullOrEmpty(dest) ? "Valheim" : dest;

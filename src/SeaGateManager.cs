@@ -87,10 +87,10 @@ class SeaGateManager : MonoBehaviour
     private static readonly int s_realMask = LayerMask.GetMask("terrain", "piece", "static_solid", "Default", "Default_small", "piece_nonsolid");
     public static readonly List<string> DamageLog = new();
     /// <summary>
-    /// Last sign of each ship's gate-local z, compared on the next frame to detect a crossing.
-    /// Clearing it makes the next frame only record a fresh baseline.
+    /// Last sign of each ship's gate-local z, keyed by ship and gate, compared on the next frame to
+    /// detect a crossing. Clearing it makes the next frame only record a fresh baseline.
     /// </summary>
-    private readonly Dictionary<Ship, float> _side = new();
+    private readonly Dictionary<(Ship, SeaGate), float> _side = new();
     /// <summary>
     /// Same as _side but for the local player on foot, keyed by gate.
     /// </summary>
@@ -121,16 +121,19 @@ class SeaGateManager : MonoBehaviour
             if (!sznv || !sznv.IsValid() || !sznv.IsOwner()) continue;
             foreach (var gate in SeaGate.All)
             {
-                // Gates farther than 80 m on the XZ plane are skipped, and their side is not
-                // recorded.
+                // Gates farther than 80 m on the XZ plane are skipped, and their side is forgotten,
+                // so a ship coming back on the other side records a fresh baseline.
                 if (!gate || Utils.DistanceXZ(gate.transform.position, ship.transform.position) > 80f)
+                {
+                    _side.Remove((ship, gate));
                     continue;
+                }
                 // passed through the gate since the last frame (local z sign flip inside the opening)
                 var d = Quaternion.Inverse(gate.transform.rotation) * (ship.transform.position - gate.transform.position);
                 var s = Mathf.Sign(d.z);
                 // A crossing needs a stored previous sign that differs. For example z = -1.2 last
                 // frame (sign -1) and +0.8 now (sign +1) counts.
-                if (_side.TryGetValue(ship, out var prev) && prev != s)
+                if (_side.TryGetValue((ship, gate), out var prev) && prev != s)
                 {
                     var half = SeaGateDims.OpenW * SeaGateDims.Scale * 0.5f;
                     // The flip only counts inside the opening: |x| under half the scaled width,
@@ -155,14 +158,14 @@ class SeaGateManager : MonoBehaviour
                             // The side is stored first so the same flip is not seen again.
                             // Transfer sets Busy before its first yield, so the return ends this
                             // frame's scan.
-                            _side[ship] = s;
+                            _side[(ship, gate)] = s;
                             StartCoroutine(Transfer(ship, gate, other, d, s));
                             return;
                         }
                     }
                 }
                 // Recorded on every frame for each gate within range, crossing or not.
-                _side[ship] = s;
+                _side[(ship, gate)] = s;
             }
         }
     }

@@ -28,10 +28,17 @@ public class SeaGateTests
         var fwd = rot * Vector3.forward;
         var start = pos - fwd * 20f + Vector3.up * 4.5f;
         w.Player.transform.position = start + Vector3.up * 2f;
-        var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Longship"), start, rot).GetComponent<Ship>();
+        // Seen beyond the gate, then out of its range, and back on the near side under way: no crossing yet.
+        var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Longship"), start + fwd * 40f, rot).GetComponent<Ship>();
+        w.Tick(0.1f);
+        ship.transform.position = start - fwd * 100f;
+        w.Tick(0.1f);
+        ship.transform.position = start;
         var id = ship.GetComponent<ZNetView>().GetZDO().m_uid;
         ship.AddPlayer(w.Player);
         ship.GetComponent<Rigidbody>().linearVelocity = fwd * 5f;
+        w.Tick(0.1f);
+        Assert.Equal(-999f, ship.GetComponent<ZNetView>().GetZDO().GetFloat(SeaGate.CooldownHash, -999f));
         int logged = Harness.Log.Count;
         Assert.True(Harness.Until(() => Harness.Log.Skip(logged).Any(l => l.Contains("VGR sea gate transfer")) && w.Settled));
 
