@@ -32,8 +32,8 @@ public static class Entrances
     public static readonly int PadHash = StringExtensionMethods.GetStableHashCode("vgr_pad");
     public static readonly int NamedHash = StringExtensionMethods.GetStableHashCode("vgr_named");
     /// <summary>
-    /// Set elsewhere to request a server seed. It is cleared when the seed finishes or when the
-    /// world already carries DoneKey.
+    /// Set elsewhere to request a server seed. It is cleared when the automatic seed finishes or
+    /// when the world already carries DoneKey.
     /// </summary>
     public static bool PendingSeed;
     /// <summary>
@@ -200,16 +200,17 @@ public static class Entrances
             yield return null;
         }
 
-        // Only the automatic server run sets DoneKey. Admin runs pass false so they can be
-        // repeated.
-        if (setKey) ZoneSystem.instance.SetGlobalKey(DoneKey);
-        PendingSeed = false;
+        // Only the automatic server run sets DoneKey and ends the pending seed. Admin runs pass
+        // false so they can be repeated.
+        if (setKey) { ZoneSystem.instance.SetGlobalKey(DoneKey); PendingSeed = false; }
         Running = false;
         Placed += placed;
         Seeds++;
         LastReport = string.Format("{0} entrances placed for {1} in {2} ms (temple {3:F0}); {4}",
             placed, string.Join(", ", cores), sw.ElapsedMilliseconds, Temple, string.Join("; ", notes));
         done?.Invoke(LastReport);
+        // A seed still pending, held off while an admin run went on, starts now.
+        OnLocations();
     }
 
     /// <summary>

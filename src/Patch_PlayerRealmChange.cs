@@ -149,8 +149,10 @@ namespace SymeNix
             // A cache hit needs the same RealmDef object under that Id; a different object with
             // the same Id rebuilds the entry.
             Entry e; if (_e.TryGetValue(r.Id, out e) && e.R == r) return e;
-            // Destroying the stale image object also removes its label, which is parented to it.
+            // Destroying the stale image object also removes its label, which is parented to it;
+            // its texture is destroyed apart.
             if (e != null && e.Img) Object.Destroy(e.Img.gameObject);
+            if (e != null && e.Tex) Object.Destroy(e.Tex);
             e = new Entry { R = r };
             var go = new GameObject("VGR_Realm_" + r.Id, typeof(RectTransform), typeof(RawImage));
             var rt = go.GetComponent<RectTransform>();

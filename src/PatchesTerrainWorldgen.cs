@@ -43,6 +43,8 @@ public static class SeaGateLook
     /// </summary>
     public static void Prepare(GameObject prefab, SeaGate sg, float k)
     {
+        // A renderer prepared before keeps its original materials, not the detail set it shows now.
+        var kept = s_sets.ToDictionary(s => s.r, s => s.plain);
         s_sets.Clear();
         s_paths.Clear();
         int mats = 0, tex = 0;
@@ -50,7 +52,7 @@ public static class SeaGateLook
         foreach (var r in prefab.GetComponentsInChildren<MeshRenderer>(true))
         {
             if (wood && r.transform.IsChildOf(wood)) continue;
-            var plain = r.sharedMaterials;
+            var plain = kept.TryGetValue(r, out var was) ? was : r.sharedMaterials;
             var detail = new Material[plain.Length];
             for (int i = 0; i < plain.Length; i++)
             {

@@ -95,7 +95,7 @@ namespace SymeNix
                 // Ships only; anything under a particle system is skipped so effects do not
                 // inflate the size.
                 if (!p || !p.GetComponent<Ship>()) continue; var b = LocalBounds(p, t =>
-                    t.GetComponentInParent<ParticleSystem>() != null);
+                    t.GetComponentInParent<ParticleSystem>(true) != null);
                 float v = b.size.x * b.size.y * b.size.z;
                 // The volume of the local box decides; on a tie the first ship seen stays.
                 if (v > vol) { vol = v; biggest = p; profile = b; }

@@ -97,9 +97,9 @@ namespace UnityEngine
         public Component GetComponent(Type t) => m_components.FirstOrDefault(t.IsInstanceOfType);
         public T GetComponentInChildren<T>(bool inactive = false) => GetComponentsInChildren<T>(inactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool inactive = false) => Tree().Where(g => inactive || g.activeInHierarchy).SelectMany(g => g.m_components.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>()
+        public T GetComponentInParent<T>(bool inactive = false)
         {
-            for (var t = transform; t != null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
+            for (var t = transform; t != null; t = t.parent) { var c = inactive || t.gameObject.activeInHierarchy ? t.gameObject.GetComponent<T>() : default; if (c != null) return c; }
             return default;
         }
         internal IEnumerable<GameObject> Tree() { yield return this; foreach (var c in transform.m_children.ToList()) foreach (var g in c.gameObject.Tree()) yield return g; }
@@ -144,7 +144,7 @@ namespace UnityEngine
         public string tag => m_gameObject?.tag;
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => m_gameObject.GetComponent(t);
-        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool inactive = false) => m_gameObject.GetComponentInParent<T>(inactive);
         public T GetComponentInChildren<T>(bool inactive = false) => m_gameObject.GetComponentInChildren<T>(inactive);
         public T[] GetComponentsInChildren<T>(bool inactive = false) => m_gameObject.GetComponentsInChildren<T>(inactive);
         internal Component CloneShallow() { var c = (Component)MemberwiseClone(); c.m_destroyed = false; c.Rebind(); return c; }
