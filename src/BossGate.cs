@@ -141,14 +141,14 @@ namespace SymeNix
             // outside any realm count as equal.
             RealmDef a = Realms.At(from.x, from.z), b = Realms.At(to.x, to.z);
             if (b == null || b == a)
-                return newWorldPiece && b == null && a == null && !NearMain(to) ? "NewValheim" : null;
+                return newWorldPiece && b == null && a == null && !NearMain(to) ? RealmRecipes.NewWorldId : null;
             if (KeyFor(b.Id) != null) return b.Id;
-            return (b.Imported || !String.IsNullOrEmpty(b.LinkedFrom)) || newWorldPiece ? "NewValheim" : (string)null;
+            return (b.Imported || !String.IsNullOrEmpty(b.LinkedFrom)) || newWorldPiece ? RealmRecipes.NewWorldId : (string)null;
         }
 
         static bool NearMain(Vector3 p)
         {
-            return Utils.LengthXZ(p) <= 10500;
+            return Utils.LengthXZ(p) <= Realms.ValheimEdge;
         }
 
         // The key that is missing to enter the destination's realm, or null.
@@ -263,7 +263,7 @@ namespace SymeNix
         {
             string s = "BossKeys " + On + " (" +
                 (IsClient ? (_synced ? "server value" : "local value, server not heard yet") : "this machine is the server") + "); ";
-            var ids = new List<string>(RealmRecipes.CoreRealms); ids.Add("NewValheim");
+            var ids = new List<string>(RealmRecipes.CoreRealms); ids.Add(RealmRecipes.NewWorldId);
             s += string.Join(", ", ids.ConvertAll(delegate (string id) {
                 string k = KeyFor(id);
                 // "open" means no key is configured; "OPEN" means this world has the key, and

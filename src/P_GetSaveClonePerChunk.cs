@@ -54,8 +54,8 @@ namespace SymeNix
                 {
                     var (zoneX, zoneY) = Hybrid.ZoneFromFarChunk(ci.Chunk);
                     var list = new List<ZDO>();
-                    for (int oy = zoneY; oy < zoneY + 32; oy++)
-                        for (int ox = zoneX; ox < zoneX + 32; ox++)
+                    for (int oy = zoneY; oy < zoneY + Hybrid.ChunkZones; oy++)
+                        for (int ox = zoneX; ox < zoneX + Hybrid.ChunkZones; ox++)
                         {
                             uint i = Hybrid.Index(ox, oy);
                             // A zone whose index Hybrid does not mark as far, or that lies past

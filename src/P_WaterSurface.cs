@@ -14,7 +14,7 @@ namespace SymeNix
     {
         private static void Postfix(Vector3 point, float ___m_forceDepth, ref float __result)
         {
-            if (___m_forceDepth < 0f && Utils.LengthXZ(point) > 10500f && Realms.At(point.x, point.z) != null)
+            if (___m_forceDepth < 0f && Utils.LengthXZ(point) > Realms.ValheimEdge && Realms.At(point.x, point.z) != null)
             {
                 __result += 100f;
             }

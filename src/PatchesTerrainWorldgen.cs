@@ -160,7 +160,7 @@ public static class VanillaTerrain
     {
         if (Realms.CaptureMode) return false;
         if (Scope > 0) return true;
-        return x * (double)x + z * (double)z > 10500d * 10500d;
+        return x * (double)x + z * (double)z > Realms.ValheimEdge * Realms.ValheimEdge;
     }
 
     /// <summary>

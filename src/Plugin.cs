@@ -52,7 +52,7 @@ public class RealmsPlugin : BaseUnityPlugin
         }
         if (bad > 0) Log.LogError($"VGR {bad} patch class(es) failed");
         int patched = harmony.GetPatchedMethods().Count();
-        Log.LogInfo($"VGR SymeNix {Version} (P1 test build): {patched} methods patched; far grid +-{49152} m, sector array {2621440:N0}; realms: {string.Join(", ", Realms.All.Select(r => r.ToString()).ToArray())}; test terrain {TestTerrainOn}; realm maps {MapContext.Enabled}, realm names {RealmNames.Enabled}, portal rule {PortalRules.Enabled}");
+        Log.LogInfo($"VGR SymeNix {Version} (P1 test build): {patched} methods patched; far grid +-49152 m, sector array {Hybrid.SectorCount:N0}; realms: {string.Join(", ", Realms.All.Select(r => r.ToString()).ToArray())}; test terrain {TestTerrainOn}; realm maps {MapContext.Enabled}, realm names {RealmNames.Enabled}, portal rule {PortalRules.Enabled}");
         Commands.Register();
         SeaGateManager.Create();
         EntranceRunner.Create();
@@ -215,7 +215,7 @@ public static class Diag
         ZDOMan zm = ZDOMan.instance;
         List<ZDO>[] s = Sectors(zm);
         int far = 0, farZ = 0, overflow = s[0]?.Count ?? 0, tagged = 0;
-        for (int i = 262144; i < s.Length; i++)
+        for (int i = Hybrid.VanillaSectors; i < s.Length; i++)
         {
             List<ZDO> l = s[i]; if (l == null || l.Count == 0) continue;
             far++; farZ += l.Count;
@@ -231,7 +231,7 @@ public static class Diag
             files = $"; chunk files {all.Length} (far {far_f.Count}, {far_f.Sum(f => f.Length) / 1024.0:0.0} KB: {string.Join(" ", far_f.Select(f => f.Name).Take(12).ToArray())})";
         }
         catch (Exception e) { files = "; files ? " + e.Message; }
-        return $"sector array {s.Length:N0}{(s.Length > 262144 ? " (far part allocated)" : " (vanilla size)")}; realm table {RealmTable.Source} hash {RealmTable.LastHash}; ZDOs {zm.NrOfObjects()}, far sectors used {far} holding {farZ} ZDOs ({tagged} tagged vgr_t), overflow sector 0 holds {overflow}{files}";
+        return $"sector array {s.Length:N0}{(s.Length > Hybrid.VanillaSectors ? " (far part allocated)" : " (vanilla size)")}; realm table {RealmTable.Source} hash {RealmTable.LastHash}; ZDOs {zm.NrOfObjects()}, far sectors used {far} holding {farZ} ZDOs ({tagged} tagged vgr_t), overflow sector 0 holds {overflow}{files}";
     }
 
     // far chunk files have a hex second field >= 64

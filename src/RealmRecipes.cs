@@ -368,8 +368,8 @@ namespace SymeNix
             {
                 var piece = go ? go.GetComponent<Piece>() : null;
                 if (!piece) continue;
-                // The realm is whatever follows the "VGR_SeaGate_" prefix in the prefab name.
-                string realm = go.name.Substring("VGR_SeaGate_".Length);
+                // The realm is whatever follows the BuiltPrefix in the prefab name.
+                string realm = go.name.Substring(SeaGateDims.BuiltPrefix.Length);
                 var reqs = new List<Piece.Requirement>();
                 foreach (var (itemName, amount) in Cost(true, realm))
                 {

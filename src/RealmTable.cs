@@ -90,7 +90,7 @@ namespace SymeNix
         {
             var sb = new System.Text.StringBuilder();
             sb.Append("{\n  \"format\": ").Append(FormatVersion)
-              .Append(",\n  \"plugin\": \"").Append("0.0.5")
+              .Append(",\n  \"plugin\": \"").Append(RealmsPlugin.Version)
               .Append("\",\n  \"note\": \"SymeNix realm table. Positions never move once written. A world with this file needs SymeNix installed.\"")
               .Append(Seeded ? ",\n  \"seeded\": true" : "")
               .Append(",\n  \"realms\": [\n");

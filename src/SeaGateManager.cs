@@ -236,7 +236,7 @@ class SeaGateManager : MonoBehaviour
                         + other.GetRotation() * new Vector3(Mathf.Clamp(d.x, -half + 2f, half - 2f), 0f, 0f)
                         + fwd * 4f;
                     // never below the water level
-                    var wl = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
+                    var wl = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : SeaGateDims.WaterLevel;
                     // For example, a partner at y 28 with the water level at 30 gives y 30.5.
                     outPos.y = Mathf.Max(other.GetPosition().y, wl) + 0.5f;
                     // Forgetting all sides and starting the 4 s cooldown keeps the arrival from at
@@ -282,9 +282,9 @@ class SeaGateManager : MonoBehaviour
 
         // Without a world generator no check is possible, and the lane counts as open.
         if (wg == null) return true;
-        // Each sample's ground must lie at least the draft plus 1 m below 30 m, the same value
-        // FootUpdate falls back to for the water level.
-        var limit = 30f - SeaGateDims.Draft - 1f;
+        // Each sample's ground must lie at least the draft plus 1 m below the water level, the
+        // same value FootUpdate falls back to.
+        var limit = SeaGateDims.WaterLevel - SeaGateDims.Draft - 1f;
         var len = SeaGateDims.ShipLength;
         var hw = SeaGateDims.Beam * 0.5f + 2f;
         for (var a = -len * 0.5f; a <= len * 3f; a += 6f)
@@ -300,7 +300,7 @@ class SeaGateManager : MonoBehaviour
     // gates, characters and items; falls back to the heightmap where no terrain collider is loaded
     public static bool OpenWaterReal(Vector3 c, Vector3 fwd, Vector3 right, Transform ignore)
     {
-        var limit = 30f - SeaGateDims.Draft - 1f;
+        var limit = SeaGateDims.WaterLevel - SeaGateDims.Draft - 1f;
         var len = SeaGateDims.ShipLength;
         var hw = SeaGateDims.Beam * 0.5f + 2f;
         // Flattening the axes keeps the grid horizontal even for a pitched or rolled hull.

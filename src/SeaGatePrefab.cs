@@ -134,7 +134,7 @@ namespace SymeNix
                     _holder.SetActive(false);
                     UnityEngine.Object.DontDestroyOnLoad(_holder);
                     _prefab = UnityEngine.Object.Instantiate(proto, _holder.transform);
-                    _prefab.name = "VGR_SeaGate";
+                    _prefab.name = SeaGateDims.PrefabName;
 
                     // The visual references are copied off TeleportWorld before it is destroyed
                     // below.
@@ -187,10 +187,10 @@ namespace SymeNix
 
                     // One gate prefab per realm set, each with its own
                     // collidable posts and lintel.
-                    foreach (var tag in RealmRecipes.CoreRealms.Concat(new[] { "NewValheim" }))
+                    foreach (var tag in RealmRecipes.CoreRealms.Concat(new[] { RealmRecipes.NewWorldId }))
                     {
                         var built = UnityEngine.Object.Instantiate(_prefab, _holder.transform);
-                        built.name = "VGR_SeaGate_" + tag;
+                        built.name = SeaGateDims.BuiltPrefix + tag;
                         // Each clone gets the scaled model's scale, so its posts are sized in that
                         // same unscaled local space.
                         built.transform.localScale = _prefab.transform.localScale;
@@ -224,7 +224,7 @@ namespace SymeNix
                         var piece = built.GetComponent<Piece>();
                         if (piece)
                         {
-                            piece.m_name = tag == "NewValheim" ? "New World Sea Gate" : tag + " Sea Gate";
+                            piece.m_name = tag == RealmRecipes.NewWorldId ? "New World Sea Gate" : tag + " Sea Gate";
                             piece.m_description = "A ship-sized gate. Build it over deep water you have dug out; ships pass to the gate with the same name.";
                         }
                         // The stable hash of each clone's name is recorded in GateHashes.
@@ -474,7 +474,7 @@ namespace SymeNix
         }
 
         // Sea level the depth tests are made against.
-        private const float WaterLevelForClear = 30f;
+        private const float WaterLevelForClear = SeaGateDims.WaterLevel;
         private static float WaterLevelMinus(float d) => WaterLevelForClear - d;
 
         public static string LastClear = "";

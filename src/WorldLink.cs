@@ -412,7 +412,7 @@ namespace SymeNix
                 WorldGenVersion = w.m_worldGenVersion,
                 WorldUid = w.m_uid,
                 CropRadius = cropRadius,
-                Note = $"exported {DateTime.Now:yyyy-MM-dd HH:mm} by SymeNix {"0.0.5"}"
+                Note = $"exported {DateTime.Now:yyyy-MM-dd HH:mm} by SymeNix {RealmsPlugin.Version}"
             };
 
             // The flag stays set only while the grid is captured; the finally block resets it even
