@@ -86,7 +86,7 @@ namespace SymeNix
         /// The conditional binds loosest, so a synced client uses _syncOn and every other case uses
         /// the config, which counts as on before Bind has run.
         /// </summary>
-        public static bool On { get { return IsClient && _synced ? _syncOn : (object)_on == null || _on.Value; } }
+        public static bool On { get { return IsClient && _synced ? _syncOn : _on == null || _on.Value; } }
         static string KeysText { get { return IsClient && _synced ? _syncKeys : (_keys?.Value ?? DefaultKeys); } }
 
         static Dictionary<string, string> Map()
@@ -143,7 +143,7 @@ namespace SymeNix
             if (b == null || b == a)
                 return newWorldPiece && b == null && a == null && !NearMain(to) ? RealmRecipes.NewWorldId : null;
             if (KeyFor(b.Id) != null) return b.Id;
-            return (b.Imported || !String.IsNullOrEmpty(b.LinkedFrom)) || newWorldPiece ? RealmRecipes.NewWorldId : (string)null;
+            return (b.Imported || !String.IsNullOrEmpty(b.LinkedFrom)) || newWorldPiece ? RealmRecipes.NewWorldId : null;
         }
 
         static bool NearMain(Vector3 p)

@@ -34,7 +34,7 @@ namespace SymeNix
             {
                 if (string.Equals(c.Id, id, StringComparison.OrdinalIgnoreCase))
                 {
-                    var t = RealmLayout_Code(c.Id);
+                    var t = FromCodeTable(c.Id);
                     return new RealmDef { Id = c.Id, Cx = c.Cx, Cz = c.Cz, Radius = c.Radius,
                         SrcX = t != null ? t.SrcX : 0, SrcZ = t != null ? t.SrcZ : 0, Fade = t != null ? t.Fade : 600,
                         TestTerrain = true, Margin = RimMargin };
@@ -44,7 +44,7 @@ namespace SymeNix
             return null;
         }
 
-        private static RealmDef RealmLayout_Code(string id)
+        private static RealmDef FromCodeTable(string id)
         {
             return RealmTable.CodeTable().FirstOrDefault(r => string.Equals(r.Id, id, StringComparison.OrdinalIgnoreCase));
         }
@@ -76,7 +76,7 @@ namespace SymeNix
         /// is made mostly of the given biomes, above water: the realm "hook" in that theme.</summary>
         public static (float x, float z, float score) BestSource(Heightmap.Biome[] theme, float sampleR)
         {
-            VanillaTerrain.Scope = VanillaTerrain.Scope + 1;
+            VanillaTerrain.Scope++;
             try
             {
             var wg = WorldGenerator.instance;
@@ -111,7 +111,7 @@ namespace SymeNix
             }
             finally
             {
-                VanillaTerrain.Scope = VanillaTerrain.Scope - 1;
+                VanillaTerrain.Scope--;
             }
         }
 
@@ -120,12 +120,12 @@ namespace SymeNix
         /// share. Falls back to the themed search when there is none.</summary>
         public static (float x, float z, float score) SwampSource(float rad)
         {
-            VanillaTerrain.Scope = VanillaTerrain.Scope + 1;
+            VanillaTerrain.Scope++;
             try
             {
                 var wg = WorldGenerator.instance;
                 (float x, float z, float score) best = (0, 0, -1);
-                double searchR = (10300f - rad);
+                double searchR = 10300f - rad;
                 int areas = 0; float bestDry = 0f, bestIn = 0f, bestSw = 0f;
                 for (float x = -9600; x <= 9600; x += 300f)
                 {
@@ -166,7 +166,7 @@ namespace SymeNix
             }
             finally
             {
-                VanillaTerrain.Scope = VanillaTerrain.Scope - 1;
+                VanillaTerrain.Scope--;
             }
         }
 

@@ -62,12 +62,12 @@ namespace SymeNix
         {
             int v = (int)b;
             if (v == 0)
-                return (byte)0;
+                return 0;
             byte i = 1;
             while ((v & 1) == 0)
             {
-                v = v >> 1;
-                i = (byte)(i + 1);
+                v >>= 1;
+                i++;
             }
             return i;
         }

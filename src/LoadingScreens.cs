@@ -409,7 +409,7 @@ namespace SymeNix
                 // objects at the target and at the player. A move from Valheim to Valheim (both
                 // null) or within one realm shows nothing, and a realm with a null Id is labelled
                 // like Valheim.
-                if (MapContext.TeleportTimer(player) < 1.5f && !(td == Realms.At(player.transform.position.x, player.transform.position.z)))
+                if (MapContext.TeleportTimer(player) < 1.5f && td != Realms.At(player.transform.position.x, player.transform.position.z))
                     Begin(td == null ? "" : td.Id ?? "");
             }
             // Nothing to show once the warp is over and the fade-out has finished.

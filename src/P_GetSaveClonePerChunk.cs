@@ -79,7 +79,7 @@ namespace SymeNix
                 // Valheim chunks waiting for a rewrite are saved empty when no other
                 // chunk in the save covers them and nothing persistent is left in their
                 // sectors.
-                int jc = 0;
+                int rewritten = 0;
                 if (LoadDedupe.PendingRewrite.Count > 0)
                 {
                     foreach (var ci in LoadDedupe.PendingRewrite)
@@ -103,18 +103,18 @@ namespace SymeNix
                         if (alive == 0)
                         {
                             __result.Add(new Tuple<ZoneSystem.ChunkIndex, List<ZDO>>(ci, new List<ZDO>()));
-                            done++; jc++;
+                            done++; rewritten++;
                         }
                     }
                     // Cleared even for chunks that still held objects, so those are not retried at
                     // the next save.
                     LoadDedupe.PendingRewrite.Clear();
-                    if (jc > 0) RealmsPlugin.Log.LogInfo(String.Format(
-                        "GALRERA save: {0} Valheim chunk file(s) that only held realm ZDOs rewritten empty (uninstall clean-up)", jc));
+                    if (rewritten > 0) RealmsPlugin.Log.LogInfo(String.Format(
+                        "GALRERA save: {0} Valheim chunk file(s) that only held realm ZDOs rewritten empty (uninstall clean-up)", rewritten));
                 }
 
                 // done counts both kinds of entries, so the rewritten ones are subtracted here.
-                LastFarChunks = done - jc; LastFarZdos = zdosTotal;
+                LastFarChunks = done - rewritten; LastFarZdos = zdosTotal;
                 // Count the added chunks in the save's file counters.
                 if (done > 0)
                 {

@@ -200,7 +200,7 @@ namespace SymeNix
             var c = new Color32[W * H];
             // The texture covers a square of half-width Radius + 200 around the realm center. For
             // Radius 1000 that is 2400 m across, so step = 2400 / 512 ≈ 4.69 m per pixel.
-            double ext = r.Radius + 200, step = 2 * ext / (double)W;
+            double ext = r.Radius + 200, step = 2 * ext / W;
             var elev = new float[W * H]; var biome = new Heightmap.Biome[W * H];
             // Rows are sampled in parallel; each iteration writes only its own row's indices in
             // biome and elev.

@@ -175,7 +175,7 @@ internal static class P_GameStart
             ZRoutedRpc.instance.m_onNewPeer += BossGate.OnNewPeer;
             ZRoutedRpc.instance.Register<string>("VGR_Admin", Entrances.OnAdmin);
             ZRoutedRpc.instance.Register<string>("VGR_AdminReply", Entrances.OnAdminReply);
-        } catch (System.Exception e) { RealmsPlugin.Log.LogWarning("VGR rpc register: " + e.Message); }
+        } catch (Exception e) { RealmsPlugin.Log.LogWarning("VGR rpc register: " + e.Message); }
     }
 }
 
@@ -227,8 +227,8 @@ public static class Diag
             World w = ZNet.World;
             string dir = w == null ? null : w.GetSaveDirectory(w.m_fileSource);
             FileInfo[] all = dir != null && Directory.Exists(dir) ? new DirectoryInfo(dir).GetFiles("*.chunk") : new FileInfo[0];
-            List<FileInfo> far_f = all.Where(f => IsFarChunkFile(f.Name)).ToList();
-            files = $"; chunk files {all.Length} (far {far_f.Count}, {far_f.Sum(f => f.Length) / 1024.0:0.0} KB: {string.Join(" ", far_f.Select(f => f.Name).Take(12).ToArray())})";
+            List<FileInfo> farFiles = all.Where(f => IsFarChunkFile(f.Name)).ToList();
+            files = $"; chunk files {all.Length} (far {farFiles.Count}, {farFiles.Sum(f => f.Length) / 1024.0:0.0} KB: {string.Join(" ", farFiles.Select(f => f.Name).Take(12).ToArray())})";
         }
         catch (Exception e) { files = "; files ? " + e.Message; }
         return $"sector array {s.Length:N0}{(s.Length > Hybrid.VanillaSectors ? " (far part allocated)" : " (vanilla size)")}; realm table {RealmTable.Source} hash {RealmTable.LastHash}; ZDOs {zm.NrOfObjects()}, far sectors used {far} holding {farZ} ZDOs ({tagged} tagged vgr_t), overflow sector 0 holds {overflow}{files}";

@@ -60,7 +60,7 @@ internal static class P_TeleportHold
             if (Time.unscaledDeltaTime * 1000f < RealmHold.SettleFrameMs) RealmHold.Good++;
             else RealmHold.Good = 0;
         }
-        if (___m_teleporting & ___m_distantTeleport && ___m_teleportTimer + dt > 8f
+        if (___m_teleporting && ___m_distantTeleport && ___m_teleportTimer + dt > 8f
             && RealmHold.Good < RealmHold.SettleFrames
             && Time.realtimeSinceStartup - RealmHold.StartRealtime < RealmHold.SettleCapS)
         {
@@ -68,7 +68,7 @@ internal static class P_TeleportHold
             RealmHold.SettleHold += dt;
             return;
         }
-        if (___m_teleporting & ___m_distantTeleport && RealmHold.ExternalHold != null
+        if (___m_teleporting && ___m_distantTeleport && RealmHold.ExternalHold != null
             && ___m_teleportTimer + dt > 8f && RealmHold.Extra < RealmHold.MaxExtraHold)
         {
             bool wait = false;

@@ -461,7 +461,7 @@ class SeaGateManager : MonoBehaviour
                     for (var oi = 0; oi < 16 && !found; oi++)
                     {
                         var dir = Quaternion.Euler(0f, oi * 22.5f, 0f) * Vector3.forward;
-                        var rr = Vector3.Cross(Vector3.up, dir); var rn = rr.normalized;
+                        var rn = Vector3.Cross(Vector3.up, dir).normalized;
                         if (!OpenWater(p, dir, rn)) continue;
                         if (Occupied(p)) continue;
                         newPos = p; newRot = Quaternion.LookRotation(dir, Vector3.up); found = true;

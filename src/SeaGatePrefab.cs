@@ -82,7 +82,7 @@ namespace SymeNix
                 shape.scalingMode = ParticleSystemScalingMode.Shape;
                 shape.maxParticles = Mathf.Min(20000, (int)(shape.maxParticles * k * k));
                 var em = p.emission;
-                em.rateOverTimeMultiplier *= (k * k);
+                em.rateOverTimeMultiplier *= k * k;
                 em.rateOverDistanceMultiplier *= k;
                 ps++;
             }
@@ -615,16 +615,16 @@ namespace SymeNix
             int ops = 0;
             yield return Mounds(pos, rot, n => ops = n);
             int gone = ClearLane(pos, rot);
-            var zdo2 = ZDOMan.instance.CreateNewZDO(pos, SeaGateDims.PrefabHash);
+            var zdo = ZDOMan.instance.CreateNewZDO(pos, SeaGateDims.PrefabHash);
             // The ZDO is marked persistent and distant, and gets the gate prefab hash, the
             // rotation and the tag used for pairing.
-            zdo2.Persistent = true;
-            zdo2.Distant = true;
-            zdo2.SetPrefab(SeaGateDims.PrefabHash);
-            zdo2.SetRotation(rot);
-            zdo2.Set(TagHash, tag);
+            zdo.Persistent = true;
+            zdo.Distant = true;
+            zdo.SetPrefab(SeaGateDims.PrefabHash);
+            zdo.SetRotation(rot);
+            zdo.Set(TagHash, tag);
             LastClear = string.Format("lane cleared at build: {0} objects ({1})", gone, LastClearKinds);
-            done?.Invoke(zdo2, ops);
+            done?.Invoke(zdo, ops);
         }
 
         /// <summary>

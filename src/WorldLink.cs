@@ -208,21 +208,21 @@ namespace SymeNix
                 int zz = zi / zones;
                 Vector3 o = new Vector3((float)(x0 + zx * 64), 0f, (float)(z0 + zz * 64));
                 Heightmap.Biome b00 = wg.GetBiome(o.x, o.z, 0.02f, false);
-                Heightmap.Biome b10 = wg.GetBiome((float)(o.x + 64.0), o.z, 0.02f, false);
-                Heightmap.Biome b01 = wg.GetBiome(o.x, (float)(o.z + 64.0), 0.02f, false);
-                Heightmap.Biome b11 = wg.GetBiome((float)(o.x + 64.0), (float)(o.z + 64.0), 0.02f, false);
+                Heightmap.Biome b10 = wg.GetBiome(o.x + 64f, o.z, 0.02f, false);
+                Heightmap.Biome b01 = wg.GetBiome(o.x, o.z + 64f, 0.02f, false);
+                Heightmap.Biome b11 = wg.GetBiome(o.x + 64f, o.z + 64f, 0.02f, false);
                 Color[] cc = new Color[4];
                 // Both loops run from 0 to 64 inclusive, so each zone writes 65 × 65 vertices, and
                 // neighbouring zones both write their shared edge. The last zone reaches column 48
                 // * 64 + 64 = 3136 = N - 1.
                 for (int j = 0; j <= 64; j++)
                 {
-                    float wz = (float)(o.z + j * 1.0);
-                    float pz = DUtils.SmoothStep(0f, 1f, (float)(j / 64.0));
+                    float wz = o.z + j;
+                    float pz = DUtils.SmoothStep(0f, 1f, j / 64f);
                     for (int i = 0; i <= 64; i++)
                     {
-                        float wx = (float)(o.x + i * 1.0);
-                        float px = DUtils.SmoothStep(0f, 1f, (float)(i / 64.0));
+                        float wx = o.x + i;
+                        float px = DUtils.SmoothStep(0f, 1f, i / 64f);
                         float h;
                         Color mask;
                         // The four corner biomes are fixed per zone, so this check chooses between
@@ -558,7 +558,7 @@ namespace SymeNix
         // centre around the realm centre; the captured terrain grid is saved beside the world.
         public static ImportResult Apply(LinkPackage pkg, RealmDef r, string worldFolder)
         {
-            ImportResult out0 = new ImportResult();
+            ImportResult result = new ImportResult();
             Stopwatch sw = Stopwatch.StartNew();
             // A realm takes only one import. The check runs before anything is written.
             if (r.Imported)
@@ -567,10 +567,10 @@ namespace SymeNix
             }
             // The grid file is named after the realm id and saved before any object is created. If
             // a later step throws, the file and realm fields stay set but Imported stays false.
-            out0.GridFile = "vgr_link_" + r.Id + ".grid";
+            result.GridFile = "vgr_link_" + r.Id + ".grid";
             Directory.CreateDirectory(worldFolder);
-            pkg.Grid.SaveFile(Path.Combine(worldFolder, out0.GridFile));
-            r.Grid = out0.GridFile;
+            pkg.Grid.SaveFile(Path.Combine(worldFolder, result.GridFile));
+            r.Grid = result.GridFile;
             r.GridData = pkg.Grid;
             r.TestTerrain = false;
             r.LinkedFrom = pkg.World;
@@ -596,7 +596,7 @@ namespace SymeNix
             {
                 if (!ZNetScene.instance.HasPrefab(o.Prefab))
                 {
-                    out0.Skipped++;
+                    result.Skipped++;
                     continue;
                 }
                 // New position is the realm centre plus the recorded offset, at the recorded
@@ -628,7 +628,7 @@ namespace SymeNix
                     if (kv.Key == TagHash && portalPrefabs.Contains(o.Prefab) && v != "" && existing.Contains(v))
                     {
                         v = pkg.World + " " + v;
-                        out0.TagsPrefixed++;
+                        result.TagsPrefixed++;
                     }
                     z.Set(kv.Key, v);
                 }
@@ -637,7 +637,7 @@ namespace SymeNix
                 // pass.
                 created[new ZDOID(o.OldUser, o.OldId)] = z;
                 conns.Add(new KeyValuePair<LinkZdo, ZDO>(o, z));
-                out0.Created++;
+                result.Created++;
             }
             // Connections are set only after every object exists, so a target that appears later
             // in the package still resolves.
@@ -656,7 +656,7 @@ namespace SymeNix
                     continue;    // portals pair up by tag; dangling or unknown-prefab endpoints stay unconnected
                 }
                 rel.Value.SetConnection(t, target.m_uid);
-                out0.Connections++;
+                result.Connections++;
             }
 
             // HashSet.Add returns false for zones already generated, so only newly marked zones
@@ -667,15 +667,15 @@ namespace SymeNix
             {
                 if (gen.Add(new Vector2s((short)(here.x + zone.x), (short)(here.y + zone.y))))
                 {
-                    out0.Zones++;
+                    result.Zones++;
                 }
             }
 
             // Set last, so a throw earlier in Apply leaves the realm open to another attempt.
             r.Imported = true;
-            out0.Ms = sw.ElapsedMilliseconds;
-            RealmsPlugin.Log.LogInfo($"VGR world link '{pkg.World}' -> realm {r.Id}: {out0.Created} objects, {out0.Skipped} skipped, {out0.Connections} connections, {out0.TagsPrefixed} portal tags prefixed, {out0.Zones} zones marked generated, {r.Keys.Count} keys; {out0.Ms} ms");
-            return out0;
+            result.Ms = sw.ElapsedMilliseconds;
+            RealmsPlugin.Log.LogInfo($"VGR world link '{pkg.World}' -> realm {r.Id}: {result.Created} objects, {result.Skipped} skipped, {result.Connections} connections, {result.TagsPrefixed} portal tags prefixed, {result.Zones} zones marked generated, {r.Keys.Count} keys; {result.Ms} ms");
+            return result;
         }
 
         // Every captured container's inventory against what the source reported.
