@@ -103,13 +103,13 @@ namespace SymeNix
         /// the entry.
         /// </summary>
         sealed class Entry { public RealmDef R; public RawImage Img; public TextMeshProUGUI Label; public Texture2D Tex; public Color32[] Base; public int Explored; public bool Dirty = true; }
-        static readonly System.Collections.Generic.Dictionary<string, Entry> _e = new System.Collections.Generic.Dictionary<string, Entry>();
+        static readonly System.Collections.Generic.Dictionary<string, Entry> _entries = new System.Collections.Generic.Dictionary<string, Entry>();
         /// <summary>
         /// Private Minimap methods reached by reflection: one maps a world position to map
         /// coordinates through out parameters, the other returns a biome's map color.
         /// </summary>
-        static readonly System.Reflection.MethodInfo W2M = AccessTools.Method(typeof(Minimap), "WorldToMapPoint");
-        static readonly System.Reflection.MethodInfo PixCol = AccessTools.Method(typeof(Minimap), "GetPixelColor");
+        static readonly System.Reflection.MethodInfo WorldToMapPoint = AccessTools.Method(typeof(Minimap), "WorldToMapPoint");
+        static readonly System.Reflection.MethodInfo GetPixelColor = AccessTools.Method(typeof(Minimap), "GetPixelColor");
         public const int Size = 512;
         /// <summary>
         /// Diagnostic counters: Built counts BuildBase runs, Shown counts the overlays visible in
@@ -122,12 +122,12 @@ namespace SymeNix
         /// </summary>
         public static float VanillaMaxZoom = -1f;
 
-        public static void MarkDirty(string id) { Entry e; if (id != null && _e.TryGetValue(id, out e)) e.Dirty = true; }
-        public static void MarkAllDirty() { foreach (var e in _e.Values) e.Dirty = true; }
+        public static void MarkDirty(string id) { Entry e; if (id != null && _entries.TryGetValue(id, out e)) e.Dirty = true; }
+        public static void MarkAllDirty() { foreach (var e in _entries.Values) e.Dirty = true; }
         /// <summary>
         /// Produces entries such as "id:shown/123px" for every cached realm.
         /// </summary>
-        public static string Report() { var a = new System.Collections.Generic.List<string>(); foreach (var e in _e.Values) a.Add(e.R.Id + ":" + (e.Img && e.Img.enabled ? "shown" : "hidden") + "/" + e.Explored + "px"); return string.Join(", ", a.ToArray()); }
+        public static string Report() { var a = new System.Collections.Generic.List<string>(); foreach (var e in _entries.Values) a.Add(e.R.Id + ":" + (e.Img && e.Img.enabled ? "shown" : "hidden") + "/" + e.Explored + "px"); return string.Join(", ", a.ToArray()); }
 
         static RectTransform _root;
 
@@ -148,7 +148,7 @@ namespace SymeNix
         {
             // A cache hit needs the same RealmDef object under that Id; a different object with
             // the same Id rebuilds the entry.
-            Entry e; if (_e.TryGetValue(r.Id, out e) && e.R == r) return e;
+            Entry e; if (_entries.TryGetValue(r.Id, out e) && e.R == r) return e;
             // Destroying the stale image object also removes its label, which is parented to it;
             // its texture is destroyed apart.
             if (e != null && e.Img) Object.Destroy(e.Img.gameObject);
@@ -184,7 +184,7 @@ namespace SymeNix
             e.Label.fontSize = 28; e.Label.alignment = TextAlignmentOptions.Center;
             e.Label.color = new Color(1f, 0.92f, 0.75f, 1f);
             e.Label.text = r.Id; e.Label.enableWordWrapping = false;
-            _e[r.Id] = e;
+            _entries[r.Id] = e;
             return e;
         }
 
@@ -195,7 +195,7 @@ namespace SymeNix
             // Binds the private color lookup to this Minimap instance so it can be called once per
             // pixel.
             var getPix = (System.Func<Heightmap.Biome, Color>)System.Delegate.CreateDelegate(
-                typeof(System.Func<Heightmap.Biome, Color>), mm, PixCol);
+                typeof(System.Func<Heightmap.Biome, Color>), mm, GetPixelColor);
             var wg = WorldGenerator.instance;
             var c = new Color32[W * H];
             // The texture covers a square of half-width Radius + 200 around the realm center. For
@@ -341,7 +341,7 @@ namespace SymeNix
                 object[] op = { new Vector3((float)r.Cx, 0, (float)r.Cz), 0f, 0f };
                 // Invoke writes the out parameters back into the array, so the results are read
                 // from slots 1 and 2.
-                W2M.Invoke(mm, op);
+                WorldToMapPoint.Invoke(mm, op);
                 float px = (float)op[1], py = (float)op[2];
                 // Overlay width in the same units as px and py: the realm diameter plus 400 m,
                 // divided by the map's world width.

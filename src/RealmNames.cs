@@ -263,7 +263,7 @@ namespace SymeNix
         /// Ref accessor to Minimap's private m_biome field.
         /// </summary>
         static readonly AccessTools.FieldRef<Minimap, BiomeSector> Biome = AccessTools.FieldRefAccess<Minimap, BiomeSector>("m_biome");
-        static readonly MethodInfo S2W = AccessTools.Method(typeof(Minimap), "ScreenToWorldPoint");
+        static readonly MethodInfo ScreenToWorldPoint = AccessTools.Method(typeof(Minimap), "ScreenToWorldPoint");
 
         // Clearing the cached biome when the player's realm changes makes UpdateBiome refresh the labels.
         static void Prefix(Minimap __instance, Player player)
@@ -294,7 +294,7 @@ namespace SymeNix
                     Vector3 screen = ZInput.IsMouseActive() || ZInput.IsTouchPressedDown()
                         ? ZInput.pointerPosition
                         : new Vector3(Screen.width / 2, Screen.height / 2);
-                    var world = (Vector3)S2W.Invoke(__instance, new object[] { screen });
+                    var world = (Vector3)ScreenToWorldPoint.Invoke(__instance, new object[] { screen });
                     var hovered = Realms.At(world.x, world.z);
                     // The realm under the pointer replaces the large label only while the pointer
                     // is over one.

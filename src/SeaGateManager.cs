@@ -150,9 +150,9 @@ class SeaGateManager : MonoBehaviour
                         string what = null;
                         // A non-null result means the pair can't be used: the player is told and
                         // no transfer starts.
-                        var field = other != null ? BossGate.GateMissing(gate, other, out what) : null;
-                        if (field != null)
-                            BossGate.Tell(Player.m_localPlayer, field, what, $"ship sea gate '{gate.Tag}'");
+                        var missingKey = other != null ? BossGate.GateMissing(gate, other, out what) : null;
+                        if (missingKey != null)
+                            BossGate.Tell(Player.m_localPlayer, missingKey, what, $"ship sea gate '{gate.Tag}'");
                         else if (vel > 0.5f && now - cool > 20f && other != null)
                         {
                             // The side is stored first so the same flip is not seen again.
@@ -214,10 +214,10 @@ class SeaGateManager : MonoBehaviour
             {
                 var other = SeaGate.FindPartner(gate.NView.GetZDO());
                 string what = null;
-                var field = other != null ? BossGate.GateMissing(gate, other, out what) : null;
-                if (field != null)
+                var missingKey = other != null ? BossGate.GateMissing(gate, other, out what) : null;
+                if (missingKey != null)
                 {
-                    BossGate.Tell(me, field, what, $"sea gate on foot '{gate.Tag}'");
+                    BossGate.Tell(me, missingKey, what, $"sea gate on foot '{gate.Tag}'");
                     // Clearing the partner makes the code below skip the teleport while still
                     // recording the side.
                     other = null;

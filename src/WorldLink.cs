@@ -98,7 +98,7 @@ namespace SymeNix
             // Counts qualifying pieces per 128 m cell. The list collects their positions for the
             // centroid step.
             Dictionary<long, int> bins = new Dictionary<long, int>();
-            List<Vector3> players = new List<Vector3>();
+            List<Vector3> piecePositions = new List<Vector3>();
             foreach (ZDO z in AllZdos().Values)
             {
                 Vector3 pos = z.GetPosition();
@@ -108,7 +108,7 @@ namespace SymeNix
                 {
                     continue;
                 }
-                players.Add(pos);
+                piecePositions.Add(pos);
                 // The key packs the x cell into the high 32 bits and the z cell into the low 32
                 // bits. The uint cast stops a negative z from sign-extending into the x half: x =
                 // 300, z = -10 gives cells (2, -1) and key (2 << 32) ^ 0xFFFFFFFF.
@@ -117,10 +117,10 @@ namespace SymeNix
                 bins.TryGetValue(key, out c);
                 bins[key] = c + 1;
             }
-            pieces = players.Count;
+            pieces = piecePositions.Count;
             // With no pieces the start temple location is used, falling back to the world origin
             // if none is found.
-            if (players.Count == 0)
+            if (piecePositions.Count == 0)
             {
                 how = "no player pieces: start temple";
                 ZoneSystem.LocationInstance loc;
@@ -137,7 +137,7 @@ namespace SymeNix
             float bz = ((int)(best.Key & 0xffffffff) + 0.5f) * 128.0f;
             // Pieces in the winning cell lie within about 91 m of its centre, so this 300 m
             // cluster is never empty. It also pulls in pieces from neighbouring cells.
-            List<Vector3> cluster = players.Where(q => (q.x - bx) * (q.x - bx) + (q.z - bz) * (q.z - bz) < 300.0f * 300.0f).ToList();
+            List<Vector3> cluster = piecePositions.Where(q => (q.x - bx) * (q.x - bx) + (q.z - bz) * (q.z - bz) < 300.0f * 300.0f).ToList();
             // Only x and z are averaged; the returned centre has y = 0.
             Vector3 centroid = new Vector3(cluster.Average(q => q.x), 0.0f, cluster.Average(q => q.z));
             how = $"densest 128 m bin ({bx:0}, {bz:0}) with {best.Value} pieces; centroid of {cluster.Count} pieces within 300 m";
