@@ -30,7 +30,7 @@ public class RealmsPlugin : BaseUnityPlugin
         RealmRecipes.Bind(Config);
         CoreRealms.Bind(Config);
         BossGate.Bind(Config);
-        // P2 drafts (cross-world portal rule, realm minimap/map) default OFF.
+        // The drafts (cross-world portal rule, realm minimap/map) default off.
         ConfigEntry<bool> drafts = Config.Bind("P2", "Drafts", false,
             "P2 DRAFT: cross-world portal rule (unfound realm refuses portals) + realm maps. Keep OFF: vanilla portals work to every realm (12-12 firm rule).");
         ConfigEntry<bool> realmMaps = Config.Bind("P2", "RealmMaps", true,
